@@ -37,7 +37,7 @@ internal sealed class EnemyAnnouncements
         expired.Clear();
         foreach (var pair in encounters)
             if (now - pair.Value.Seen > LostContact) expired.Add(pair.Key);
-        foreach (var target in expired) encounters.Remove(target);
+        foreach (var id in expired) encounters.Remove(id);
     }
 
     // A voice and a chime announce the same target once per acquisition; a rear

@@ -80,7 +80,7 @@ internal sealed class FairyFlight
         if (camp.Pose != CampPose.Flying && Focus == FocusKind.Object)
         {
             Focus = FocusKind.None;
-            if (noticed is Call.Look or Call.Mechanism) noticed = null;
+            if (noticed is Call.Switch or Call.Mechanism) noticed = null;
         }
         PlacementPreset preset = Plugin.Placement.Value;
         Camera camera = Utils.GetMainCamera();
