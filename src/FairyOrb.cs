@@ -64,7 +64,10 @@ internal sealed class FairyOrb : MonoBehaviour
             announcements.Claim(Id(enemy), now, true, MarkedElsewhere(enemy), false))
         {
             if (!chime) chime = FairyAudio.ReadTargetSound();
-            source.PlayOneShot(chime, Plugin.VoiceVolume.Value);
+            float volume = Plugin.VoiceVolume.Value;
+            // Without the SFX mixer group the game's SFX volume applies directly, as for the voice.
+            if (!source.outputAudioMixerGroup && AudioMan.instance) volume *= AudioMan.GetSFXVolume();
+            source.PlayOneShot(chime, volume);
         }
         if (noticed is Call call) Notice(call, wearer, canSpeak, now);
         if (wearer) Personal(now);

@@ -29,6 +29,7 @@ public sealed class Host
     private readonly List<Event> mouse = new();
     private ConfigFile config;
     private static DateTimeOffset started;
+    private static readonly HashSet<string> Loaded = new() { "host" };
 
     private Host(Action<string> output) => this.output = output;
 
@@ -64,11 +65,12 @@ public sealed class Host
 
     private void Reset()
     {
-        foreach (var o in Object.All.ToArray()) if (o is not TMP_FontAsset) Object.Destroy(o);
+        // The last scene's world goes; assets such as clips and fonts live on, as in one game process.
+        foreach (var o in Object.All) if (o is GameObject or Component) Object.Destroy(o);
         Object.All.RemoveAll(o => !o);
-        foreach (var f in new[] { Latin, Fallback }) if (!Object.All.Contains(f)) Object.All.Add(f);
         var harmony = new HarmonyLib.Harmony("host");
-        harmony.UnpatchAll();
+        // A new game process starts without the patches of plug-ins loaded before.
+        foreach (var id in Loaded) harmony.UnpatchAll(id);
         // The world's clock runs as fast as the frames do, and the wall clock keeps pace with it.
         started = DateTimeOffset.UtcNow;
         harmony.Patch(typeof(DateTimeOffset).GetProperty("UtcNow").GetMethod, postfix: new HarmonyLib.HarmonyMethod(typeof(Host), nameof(WorldClock)));
@@ -102,6 +104,7 @@ public sealed class Host
         {
             var info = type.GetCustomAttribute<BepInPlugin>();
             var plugin = (BaseUnityPlugin)typeof(GameObject).GetMethod("AddComponent").MakeGenericMethod(type).Invoke(manager, null);
+            Loaded.Add(info.GUID);
             config = plugin.Config;
             config.SettingChanged += (entry, _) => Say($"setting {Setting((ConfigEntryBase)entry)}");
             Say($"loaded {info.Name} {info.Version} ({info.GUID}) with {config.Entries.Count} settings and {HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(info.GUID))} patched methods");
