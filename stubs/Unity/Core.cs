@@ -140,12 +140,10 @@ public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
-    public static Vector2 zero => new(0, 0);
     public static Vector2 one => new(1, 1);
     public float sqrMagnitude => x * x + y * y;
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator *(Vector2 a, float k) => new(a.x * k, a.y * k);
     public static Vector2 operator /(Vector2 a, float k) => new(a.x / k, a.y / k);
     public override string ToString() => $"({x:0.00}, {y:0.00})";
 }
@@ -249,7 +247,6 @@ public struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
     public float maxColorComponent => MathF.Max(r, MathF.Max(g, b));
     public static Color Lerp(Color p, Color q, float t)
     {
