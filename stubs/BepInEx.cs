@@ -82,7 +82,6 @@ namespace BepInEx.Configuration
     {
         private T value;
         public event EventHandler SettingChanged;
-        public T DefaultValue { get; internal set; }
         public T Value
         {
             get => value;
@@ -105,7 +104,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, DefaultValue = defaultValue };
+            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description };
             entry.Value = defaultValue;
             entry.File = this;
             Entries.Add(entry);

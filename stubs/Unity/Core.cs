@@ -237,9 +237,9 @@ public struct Quaternion
 
 public struct Matrix4x4
 {
-    public float m00, m11, m22;
+    public float m00, m11;
     public static Matrix4x4 identity => Scale(Vector3.one);
-    public static Matrix4x4 Scale(Vector3 v) => new() { m00 = v.x, m11 = v.y, m22 = v.z };
+    public static Matrix4x4 Scale(Vector3 v) => new() { m00 = v.x, m11 = v.y };
 }
 
 public struct Color

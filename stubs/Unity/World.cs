@@ -240,9 +240,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Vector2 pivot { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) =>
-            new() { texture = texture, pivot = pivot, name = texture.name };
+            new() { texture = texture, name = texture.name };
     }
 
     public static class Shader
@@ -315,7 +314,6 @@ namespace UnityEngine
         private int max = 1000;
         private float speed = 1f;
         private MinMaxGradient start = new(Color.white), fade = new(Color.white);
-        public bool isPlaying { get; private set; } = true;
 
         public struct MainModule
         {
@@ -368,10 +366,9 @@ namespace UnityEngine
         public ShapeModule shape => new() { s = this };
         public ColorOverLifetimeModule colorOverLifetime => new() { s = this };
         public int particleCount { get { alive.RemoveAll(p => Time.time - p.Born >= p.Life); return alive.Count; } }
-        public void Play() => isPlaying = true;
+        public void Play() { }
         public void Stop(bool withChildren, ParticleSystemStopBehavior behaviour)
         {
-            isPlaying = false;
             if (behaviour == ParticleSystemStopBehavior.StopEmittingAndClear) Clear();
         }
         public void Clear(bool withChildren = true) => alive.Clear();
