@@ -16,7 +16,7 @@ public class Container : MonoBehaviour, Interactable { }
 public class HitData
 {
     public enum DamageType { Blunt, Pierce, Slash, Fire, Frost, Lightning, Spirit, Poison }
-    public enum DamageModifier { Normal, Resistant, Immune, Weak, VeryWeak, SlightlyWeak }
+    public enum DamageModifier { Normal, Resistant, Weak, VeryWeak, SlightlyWeak }
 
     public struct DamageTypes { public float m_blunt, m_pierce, m_slash, m_fire, m_frost, m_lightning, m_spirit, m_poison; }
 
@@ -151,7 +151,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { Material, Consumable, OneHandedWeapon, TwoHandedWeapon, Bow, Ammo, Torch, Shield }
+        public enum ItemType { Material, OneHandedWeapon, TwoHandedWeapon, Bow, Ammo, Torch }
         public SharedData m_shared = new();
         public int m_stack = 1;
         public float m_durability = 100f;
@@ -202,7 +202,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public override int GetHashCode() => HashCode.Combine(m_userID, m_id);
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => $"{m_userID}:{m_id}";
 }
 
 public class ZDO
@@ -295,7 +294,7 @@ public class Localization
 
 public class EffectArea : MonoBehaviour
 {
-    [Flags] public enum Type { None = 0, Heat = 1, Fire = 2 }
+    [Flags] public enum Type { Heat = 1, Fire = 2 }
     public static readonly List<EffectArea> s_all = new();
     public Type m_type;
     public float m_radius = 3f;

@@ -49,8 +49,10 @@ public sealed class Host
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         Reset();
+        // Lines run in time order; the sort is stable, so lines at one time keep the file's order.
         var lines = scene.Split('\n').Select(l => l.Split('#')[0].Trim()).Where(l => l.Length > 0)
-            .Select(l => l.StartsWith("at ") ? (float.Parse(l.Split(' ')[1]), string.Join(' ', l.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2))) : (0f, l)).ToList();
+            .Select(l => l.StartsWith("at ") ? (float.Parse(l.Split(' ')[1]), string.Join(' ', l.Split(' ', StringSplitOptions.RemoveEmptyEntries).Skip(2))) : (0f, l))
+            .OrderBy(l => l.Item1).ToList();
         float end = lines.Where(l => l.Item2.StartsWith("run ")).Select(l => float.Parse(l.Item2[4..])).DefaultIfEmpty(lines.Max(l => l.Item1) + 1f).Max();
         Load();
         int next = 0;
@@ -350,7 +352,7 @@ public sealed class Host
                     var halo = orb.GetComponentsInChildren<SpriteRenderer>().First(s => s.gameObject.name == "Halo");
                     var shell = orb.GetComponent<MeshRenderer>();
                     var trail = orb.GetComponentInChildren<TrailRenderer>();
-                    Say($"{Who(orb)}: at {orb.transform.position}, from the eyes {Vector3.Dot(offset, view.right):0.00} right {offset.y:0.00} up {Vector3.Dot(offset, Vector3.ProjectOnPlane(view.forward, Vector3.up).normalized):0.00} ahead; " +
+                    Say($"{Who(orb)}: at {orb.transform.position}, from the eyes {Vector3.Dot(offset, view.right):0.00} right {offset.y:0.00} up {Vector3.Dot(offset, Vector3.Cross(view.right, Vector3.up)):0.00} ahead; " +
                         $"focus {Read("Focus")}, pose {Read("Pose")}; " +
                         (halo.enabled ? $"winged, halo {halo.color}" : $"wisp, shell {shell.Shown(Shader.PropertyToID("_EmissionColor"))}") +
                         $", light {orb.GetComponentInChildren<Light>().color}; glints {orb.GetComponentsInChildren<ParticleSystem>().Sum(s => s.gameObject.name == "Fairy sparkles" ? s.particleCount : 0)}, ribbon {(trail.enabled && trail.emitting ? "on" : "off")}");

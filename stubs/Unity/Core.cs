@@ -20,7 +20,6 @@ public class Object
     public override bool Equals(object other) => other is Object o ? this == o : other is null && !Alive(this);
     public override int GetHashCode() => base.GetHashCode();
     public static void Destroy(Object o) { if (o is not null) o.destroyed = true; }
-    public override string ToString() => name;
 }
 
 public static class Resources
@@ -163,9 +162,7 @@ public struct Vector3
     public void Normalize() => this = normalized;
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float k) => new(a.x * k, a.y * k, a.z * k);
-    public static Vector3 operator *(float k, Vector3 a) => a * k;
     public static Vector3 operator /(Vector3 a, float k) => new(a.x / k, a.y / k, a.z / k);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);

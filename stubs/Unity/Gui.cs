@@ -6,8 +6,8 @@ using System.Linq;
 
 namespace UnityEngine;
 
-public enum KeyCode { None, Escape, Return, Space, Tab, A, D, E, S, W, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, LeftControl, LeftShift, Mouse0, Mouse1 }
-public enum CursorLockMode { None, Locked, Confined }
+public enum KeyCode { None, Escape, A, D, S, W, F7, F8, Mouse0 }
+public enum CursorLockMode { None, Locked }
 
 /// <summary>Keys pressed in this frame and keys held, set by the host.</summary>
 public static class Input
@@ -30,9 +30,9 @@ public static class Screen
 }
 
 public enum FontStyle { Normal, Bold }
-public enum TextAnchor { UpperLeft, MiddleLeft, MiddleCenter }
-public enum FocusType { Passive, Keyboard }
-public enum EventType { MouseDown, MouseUp, MouseDrag, ScrollWheel, Repaint, Layout, Used, Ignore }
+public enum TextAnchor { MiddleLeft, MiddleCenter }
+public enum FocusType { Passive }
+public enum EventType { MouseDown, MouseUp, MouseDrag, ScrollWheel, Repaint, Used, Ignore }
 
 public class Font : Object
 {
@@ -153,8 +153,9 @@ public static class GUI
         if (type == EventType.MouseDown && Hit(r, EventType.MouseDown)) GUIUtility.hotControl = id;
         else if (GUIUtility.hotControl == id && type is EventType.MouseDrag or EventType.MouseUp)
         {
-            if (type == EventType.MouseUp) GUIUtility.hotControl = 0;
             e.Use();
+            // Release only gives the control back; the value stays where the last press or drag put it.
+            if (type == EventType.MouseUp) { GUIUtility.hotControl = 0; return value; }
         }
         else return value;
         return min + (max - min) * Mathf.Clamp01((e.mousePosition.x - r.x) / r.width);

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public static class LayerMask
     {
@@ -23,7 +23,7 @@ namespace UnityEngine
         public Vector3 ClosestPoint(Vector3 p) => new(Mathf.Clamp(p.x, min.x, max.x), Mathf.Clamp(p.y, min.y, max.y), Mathf.Clamp(p.z, min.z, max.z));
     }
 
-    public struct RaycastHit { public float distance; public Vector3 point; public Collider collider; }
+    public struct RaycastHit { public float distance; public Collider collider; }
 
     public class Collider : Component
     {
@@ -75,7 +75,7 @@ namespace UnityEngine
             {
                 var b = c.bounds;
                 if (Enter(origin, direction.normalized, new Bounds { min = b.min - grow, max = b.max + grow }) is float t && t <= maxDistance && t < hit.distance)
-                    hit = new() { distance = t, point = origin + direction.normalized * t, collider = c };
+                    hit = new() { distance = t, collider = c };
             }
             return hit.collider;
         }
@@ -89,7 +89,7 @@ namespace UnityEngine
 
     public class Light : Behaviour { public Color color { get; set; } = Color.white; }
 
-    public enum HumanBodyBones { Hips, Head, LeftShoulder, RightShoulder }
+    public enum HumanBodyBones { RightShoulder }
     public class AnimationClip : Object { }
     public struct AnimatorStateInfo { public bool loop { get; set; } public float normalizedTime { get; set; } }
     public struct AnimatorClipInfo { public AnimationClip clip { get; set; } public float weight { get; set; } }
@@ -121,10 +121,9 @@ namespace UnityEngine
     {
         public float[] Samples { get; private set; }
         public int frequency { get; private set; }
-        public int channels { get; private set; }
         public float length => Samples.Length / (float)frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new() { name = name, Samples = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+            new() { name = name, Samples = new float[lengthSamples * channels], frequency = frequency };
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, Samples, offsetSamples, Math.Min(data.Length, Samples.Length - offsetSamples));
@@ -132,7 +131,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     /// <summary>Keeps what it plays; the host listens through Played and Stopped.</summary>
     public class AudioSource : Behaviour
@@ -169,7 +168,7 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
         public void GetPropertyBlock(MaterialPropertyBlock into) => into.CopyFrom(block);
-        public void SetPropertyBlock(MaterialPropertyBlock from) => (block = from == null ? null : new()).CopyFrom(from);
+        public void SetPropertyBlock(MaterialPropertyBlock from) => (block = from == null ? null : new())?.CopyFrom(from);
         /// <summary>The colour a property shows: the block's override, else the material's.</summary>
         public Color Shown(int property) => block != null && block.HasColor(property) ? block.GetColor(property) : sharedMaterial.GetColor(property);
     }
@@ -199,7 +198,7 @@ namespace UnityEngine
 
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum SpriteMeshType { FullRect, Tight }
+    public enum SpriteMeshType { FullRect }
 
     public class Texture : Object
     {
@@ -275,8 +274,8 @@ namespace UnityEngine
         }
     }
 
-    public enum GradientMode { Blend, Fixed }
-    public enum ColorSpace { Uninitialized = -1, Gamma, Linear }
+    public enum GradientMode { Blend }
+    public enum ColorSpace { Linear }
 
     public struct GradientColorKey
     {
@@ -302,8 +301,8 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     /// <summary>Particles are kept as their birth times and lifetimes, so the count falls as they age.</summary>
     public class ParticleSystem : Component
@@ -349,7 +348,6 @@ namespace UnityEngine
             public MinMaxGradient(Gradient g) : this() { mode = ParticleSystemGradientMode.Gradient; gradient = g; }
             public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
             public static implicit operator MinMaxGradient(Gradient g) => new(g);
-            public static implicit operator MinMaxGradient(Color c) => new(c);
         }
 
         public struct EmitParams
@@ -381,7 +379,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { Off }
 }
 
 namespace UnityEngine.Audio
