@@ -71,7 +71,8 @@ internal sealed class FairyOrb : MonoBehaviour
         }
         if (noticed is Call call) Notice(call, wearer, canSpeak, now);
         if (wearer) Personal(now);
-        // A caption still showing follows the caption language when it changes.
+        // A call or health warning still showing follows the caption language when it changes; a
+        // tip's text is fixed when it is taken.
         if (bubble != null && now < captionUntil) FairyDialogue.ReplaceCaption(gameObject, caption());
         else bubble = null;
     }
@@ -98,12 +99,14 @@ internal sealed class FairyOrb : MonoBehaviour
         health.Update(Owner.GetHealthPercentage(), now);
         advice.Observe(Owner, flight.ObservedEnemy, flight.RestingByFire, now);
         if (now < nextCall) return;
+        // A health warning stays a second longer than a call's bubble; a tip is a whole sentence, so it
+        // stays long enough to be read.
         if (health.Take() is string warning)
             Speak(() => FairyWords.Ui(warning), Call.Concern, 4f, GameVoices.AdviceClip(warning, false), now);
         else if (!flight.DangerNearby && advice.Take(Owner, now) is var (token, body))
         {
             bool listen = FairyDialogue.TakeListen(Owner);
-            Speak(() => body, listen ? Call.HeyListen : null, 7f, GameVoices.HasSpokenAdvice() ? GameVoices.AdviceClip(token, listen) : null, now);
+            Speak(() => body, listen ? Call.HeyListen : null, 7f, GameVoices.AdviceClip(token, listen), now);
         }
     }
 
@@ -119,9 +122,9 @@ internal sealed class FairyOrb : MonoBehaviour
         (transform.position - Player.m_localPlayer.GetCenterPoint()).sqrMagnitude <= FairyDialogue.Range * FairyDialogue.Range;
 
     // Another fairy that already marks this enemy, or that chose to leave it unannounced in combat,
-    // speaks for it.
-    private bool MarkedElsewhere(Character enemy) =>
-        Orbs.Exists(o => o != this && o && (o.flight.HasSpotted(enemy) || o.flight.IgnoredInCombat(Id(enemy))));
+    // speaks for it, but only where the local player can hear it.
+    private bool MarkedElsewhere(Character enemy) => Orbs.Exists(o => o != this && o && o.Audible(o.Owner == Player.m_localPlayer) &&
+        (o.flight.HasSpotted(enemy) || o.flight.IgnoredInCombat(Id(enemy))));
 
     private static ZDOID Id(Character character)
     {

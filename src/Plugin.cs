@@ -27,9 +27,6 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void Awake()
     {
-        // The ranges are the menu's slider ranges.
-        ConfigEntry<float> Range(string section, string key, float value, float min, float max, string description) =>
-            Config.Bind(section, key, value, new ConfigDescription(description, new AcceptableValueRange<float>(min, max)));
         Winged = Config.Bind("Look", "Winged", true, "Draw the winged fairy; off recolours the game's own wisp instead.");
         Palette = Config.Bind("Look", "Palette", FairyPalette.Kokiri, "The winged fairy's colour.");
         React = Config.Bind("Look", "Context", true, "The winged fairy turns gold at an enemy and green at an object.");
@@ -39,18 +36,18 @@ public sealed class Plugin : BaseUnityPlugin
         WispWake = Config.Bind("Look", "WispWake", WakeStyle.None, "What the wisp leaves behind as it flies.");
         Placement = Config.Bind("Flight", "Placement", PlacementPreset.Shoulder, "Where the fairy flies: the game's own place, at the shoulder, or roaming about it.");
         TargetSound = Config.Bind("Calls", "TargetSound", true, "Chime when the fairy locks on to a new enemy.");
-        CallInterval = Range("Calls", "CallInterval", 10f, 4f, 120f, "The least time in seconds between the fairy's calls.");
-        CombatChance = Range("Calls", "CombatChance", 0.35f, 0f, 1f, "During combat, the chance that a new enemy ahead or aside is called out.");
+        CallInterval = Config.Bind("Calls", "CallInterval", 10f, "The least time in seconds between the fairy's calls.");
+        CombatChance = Config.Bind("Calls", "CombatChance", 0.35f, "During combat, the chance that a new enemy ahead or aside is called out.");
         CreatureTips = Config.Bind("Calls", "CreatureTips", true, "Advice about creatures, in the field and by the fire.");
         TextLanguage = Config.Bind("Voice", "Captions", FairyLanguage.Game, "The language of the fairy's captions and this menu.");
         SpeechBubbles = Config.Bind("Voice", "SpeechBubbles", true, "Show what the fairy says in a speech bubble.");
         Bank = Config.Bind("Voice", "Bank", VoiceBank.Studio, "Which set of voices the fairy speaks with.");
         VoiceLanguage = Config.Bind("Voice", "Voice", FairyLanguage.Game, "The language the fairy speaks.");
         EnglishAccent = Config.Bind("Voice", "EnglishAccent", WispFairy.EnglishAccent.British, "The accent of the Studio bank's English voice.");
-        VoiceVolume = Range("Voice", "Level", 0.8f, 0f, 1f, "The fairy's voice volume.");
+        VoiceVolume = Config.Bind("Voice", "Level", 0.8f, "The fairy's voice volume.");
         MenuKey = Config.Bind("Menu", "MenuKey", new KeyboardShortcut(KeyCode.F7), "Opens and closes the settings menu.");
         WindowPosition = Config.Bind("Menu", "WindowPosition", new Vector2(0.5f, 0.3f), "Where the menu stands, as a fraction of the free space.");
-        Scale = Range("Menu", "Size", 1f, 0.65f, 1.7f, "The menu's size.");
+        Scale = Config.Bind("Menu", "Size", 1f, "The menu's size.");
         new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
         gameObject.AddComponent<FairyMenu>();
     }

@@ -13,13 +13,8 @@ internal sealed class ShoulderFlight
     private float wander;
 
     /// <summary>The camera's right, flat on the ground; the wearer's own right without a camera.</summary>
-    internal static Vector3 Right(Player player, Camera camera)
-    {
-        Vector3 right = Vector3.ProjectOnPlane(camera ? camera.transform.right : player.transform.right, Vector3.up);
-        // A camera looking straight down has no flat right; the wearer's right stands in.
-        if (right.sqrMagnitude < 1e-4f) right = Vector3.ProjectOnPlane(player.transform.right, Vector3.up);
-        return right.normalized;
-    }
+    internal static Vector3 Right(Player player, Camera camera) =>
+        Vector3.ProjectOnPlane(camera ? camera.transform.right : player.transform.right, Vector3.up).normalized;
 
     /// <summary>The turn about the vertical that carries one flat right onto the other.</summary>
     internal static Quaternion Turn(Vector3 fromRight, Vector3 toRight) =>

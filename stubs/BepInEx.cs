@@ -25,22 +25,6 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    public abstract class AcceptableValueBase { public abstract object Clamp(object value); }
-
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public AcceptableValueRange(T min, T max) { MinValue = min; MaxValue = max; }
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-    }
-
-    public class ConfigDescription
-    {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) => AcceptableValues = acceptableValues;
-        public AcceptableValueBase AcceptableValues { get; }
-    }
-
     public struct KeyboardShortcut
     {
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers) { MainKey = mainKey; Modifiers = modifiers; }
@@ -55,7 +39,6 @@ namespace BepInEx.Configuration
         internal ConfigFile File;
         public string Section { get; internal set; }
         public string Key { get; internal set; }
-        public ConfigDescription Description { get; internal set; }
         public abstract object BoxedValue { get; set; }
 
         /// <summary>Reads the value as the configuration file writes it.</summary>
@@ -86,9 +69,8 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                var next = Description?.AcceptableValues is { } range ? (T)range.Clamp(value) : value;
-                if (EqualityComparer<T>.Default.Equals(next, this.value)) return;
-                this.value = next;
+                if (EqualityComparer<T>.Default.Equals(value, this.value)) return;
+                this.value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
                 File?.SettingChanged?.Invoke(this, EventArgs.Empty);
             }
@@ -101,15 +83,13 @@ namespace BepInEx.Configuration
         public readonly List<ConfigEntryBase> Entries = new();
         public EventHandler SettingChanged;
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description };
+            var entry = new ConfigEntry<T> { Section = section, Key = key };
             entry.Value = defaultValue;
             entry.File = this;
             Entries.Add(entry);
             return entry;
         }
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) => Bind(section, key, defaultValue, new ConfigDescription(description));
     }
 }
