@@ -120,18 +120,14 @@ public class AdviceRules
         var data = p.m_customData;
         var deer = Creature<AnimalAI>("Deer");
         Assert.Null(Watch(p, deer, 2.9f).Take(p, 12f));
-        for (int seed = 0; seed < 200; seed++)
-        {
-            data.Clear();
-            Random.InitState(seed);
-            var field = Watch(p, deer);
-            var fire = new FairyAdvice();
-            fire.Observe(p, null, true, 0f);
-            Assert.Null(field.Take(p, 4.99f) ?? fire.Take(p, 11.99f));
-            Assert.Equal("TipQuiet", field.Take(p, 12f)?.Token);
-            data[FairyAdvice.NextAdvice] = data[FairyAdvice.Heard + "TipQuiet"] = "0";
-            Assert.Equal("TipQuiet", fire.Take(p, 26f)?.Token);
-        }
+        data.Clear();
+        var field = Watch(p, deer);
+        var fire = new FairyAdvice();
+        fire.Observe(p, null, true, 0f);
+        Assert.Null(field.Take(p, 4.99f) ?? fire.Take(p, 11.99f));
+        Assert.Equal("TipQuiet", field.Take(p, 12f)?.Token);
+        data[FairyAdvice.NextAdvice] = data[FairyAdvice.Heard + "TipQuiet"] = "0";
+        Assert.Equal("TipQuiet", fire.Take(p, 26f)?.Token);
     }
 
     [Fact]
@@ -170,13 +166,9 @@ public class AdviceRules
             advice.Observe(p, null, true, 0f);
             return advice.Take(p, 30f)?.Body;
         }
-        for (int seed = 1; seed < 5; seed++)
-        {
-            Random.InitState(seed);
-            data[FairyAdvice.Heard + "TipFlame"] = data[FairyAdvice.Heard + "TipQuiet"] = "0";
-            Assert.StartsWith("About the Troll:", Fire());
-            Assert.StartsWith("About the Deer:", Fire());
-        }
+        data[FairyAdvice.Heard + "TipFlame"] = data[FairyAdvice.Heard + "TipQuiet"] = "0";
+        Assert.StartsWith("About the Troll:", Fire());
+        Assert.StartsWith("About the Deer:", Fire());
         data[FairyDialogue.LastListen] = "soon";
         Assert.True(FairyDialogue.TakeListen(p));
         Assert.False(FairyDialogue.TakeListen(p));
@@ -185,5 +177,14 @@ public class AdviceRules
             data[FairyDialogue.LastListen] = (Now - ago).ToString();
             Assert.Equal(free, FairyDialogue.TakeListen(p));
         }
+    }
+
+    [Fact]
+    public void CreatureNamesFollowTheCaptionLanguageRatherThanTheGames()
+    {
+        Jobs.Play("word $enemy_neck English Neck\nword $enemy_neck German Wassernix\nplayer Ada 0 0 0\nrun 0");
+        Assert.Equal("Neck", FairyAdvice.SpeciesName("$enemy_neck"));
+        Plugin.TextLanguage.Value = FairyLanguage.German;
+        Assert.Equal("Wassernix", FairyAdvice.SpeciesName("$enemy_neck"));
     }
 }

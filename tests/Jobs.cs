@@ -66,7 +66,10 @@ at 9 print fairy");
         var lines = Play(@"player Ada 0 0 0 wisp
 at 2 print fairy
 at 2.1 camera 90
+at 2.12 print fairy
+at 2.5 screen 200 1000
 at 3 print fairy
+at 3.02 screen 1280 720
 at 3.1 set Placement Variable
 at 5 print fairy
 at 6 print fairy
@@ -75,13 +78,16 @@ at 8 print fairy
 at 8.1 set Placement Shoulder
 at 8.1 wall Wall 0.1 1.4 -0.35 1.5 1.5 0.1
 at 10 print fairy");
+        float Right(string time) => float.Parse(Regex.Match(At(lines, time), @"eyes (-?[\d.]+) right").Groups[1].Value);
         Assert.Contains("from the eyes 0.50 right 0.12 up 0.15 ahead", At(lines, "2.00"));
-        Assert.Contains("from the eyes 0.50 right 0.12 up 0.15 ahead", At(lines, "3.00"));
+        // One frame after the camera turns, the fairy has turned with it.
+        Assert.Contains("from the eyes 0.50 right 0.12 up 0.15 ahead", At(lines, "2.12"));
+        // A narrow screen brings it in towards the middle of the view.
+        Assert.InRange(Right("3.00"), 0f, 0.45f);
         Assert.NotEqual(At(lines, "5.00")[20..], At(lines, "6.00")[20..]);
         // Vanilla follows the game's own orb, above the right shoulder.
         Assert.Contains("at (0.60, 2.15, 0.00)", At(lines, "8.00"));
-        var right = float.Parse(Regex.Match(At(lines, "10.00"), @"eyes (-?[\d.]+) right").Groups[1].Value);
-        Assert.InRange(right, 0f, 0.3f);
+        Assert.InRange(Right("10.00"), 0f, 0.3f);
     }
 
     [Fact]
@@ -120,8 +126,15 @@ at 16 indoors Ada off
 at 17 sit Ada
 at 18 hover Ada Lever
 at 19 hover Ada Chest
+at 19.5 hover Ada none
 at 20 indoors Ada on
+at 21 indoors Ada off
+at 21 stand Ada
+at 22 hover Ada Lever
+at 22.24 sit Ada
 run 24");
+        // 22.24 is the scan that notices the lever: the wearer sits down on that very frame, so the
+        // flight itself must drop the call.
         Assert.Equal(new[] { "A switch!", "What's this?", "This place feels dangerous..." }, Said(lines));
     }
 

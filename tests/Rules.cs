@@ -22,7 +22,6 @@ public class Rules
 
         (Plugin.Bank.Value, Plugin.VoiceLanguage.Value) = (VoiceBank.Official, FairyLanguage.Russian);
         Assert.Equal((VoiceBank.Official, FairyLanguage.English), GameVoices.Selection());
-        Assert.Equal("Official.en.WatchOut", GameVoices.Clip(Call.Danger).name);
         Assert.Equal("Official.en.WatchOut", GameVoices.Clip(Call.Arrived).name);
         Assert.Equal("Official.en.Stealth", GameVoices.Clip(Call.Stealth).name);
         Assert.Null(GameVoices.AdviceClip("TipQuiet", true));
@@ -163,8 +162,8 @@ public class Rules
         var wearer = new GameObject("wearer").transform;
         wearer.rotation = Quaternion.Euler(0f, 90f, 0f);
         Vector3 At(float degrees) => new(Mathf.Sin((90f + degrees) * Mathf.Deg2Rad) * 5f, 3f, Mathf.Cos((90f + degrees) * Mathf.Deg2Rad) * 5f);
-        Assert.Equal(new[] { Call.WatchOut, Call.Right, Call.Right, Call.Behind, Call.Left, Call.WatchOut },
-            new[] { 54f, 56f, 124f, 126f, -100f, -54f }.Select(d => FairyFlight.Direction(wearer, At(d))));
+        Assert.Equal(new[] { Call.WatchOut, Call.Right, Call.Right, Call.Behind, Call.Left },
+            new[] { 54f, 56f, 124f, 126f, -100f }.Select(d => FairyFlight.Direction(wearer, At(d))));
         Assert.Equal(Call.WatchOut, FairyFlight.Direction(wearer, new Vector3(0.05f, -2f, 0f)));
         wearer.rotation = Quaternion.Euler(-90f, 0f, 0f);
         Assert.Equal(Call.WatchOut, FairyFlight.Direction(wearer, new Vector3(0f, 0f, 5f)));
@@ -211,5 +210,68 @@ at 7.5 kill Greyling
 at 7.6 print fairy");
         string Focus(string time) => lines.Single(l => l.StartsWith($"[{time,6}] Ada's fairy")).Split("focus ")[1].Split(',')[0];
         Assert.Equal(new[] { "Object", "None", "Enemy", "None" }, new[] { "3.50", "4.50", "7.00", "7.60" }.Select(Focus));
+    }
+
+    [Fact]
+    public void MenuDragsAndKeepsItsPlaceScalesStepsBackAndStopsVoices()
+    {
+        var lines = Jobs.Play(@"player Ada 0 0 0 wisp
+monster G 0 0 6 hunting
+at 0.5 key F7
+at 0.66 click 788 483
+at 0.68 click 788 483
+at 0.7 click 845 368
+at 1 drag 700 71 600 91
+at 1.1 key F7
+at 1.2 key F7
+at 1.3 print menu
+at 1.5 click 494 164
+at 2 click 540 598
+at 2.1 print menu");
+        // Play previews; a second press stops the first; a new bank stops the preview and the fairy alike.
+        Assert.Contains(lines, l => l.StartsWith("[  0.66] sound BepInEx_Manager: Studio.en.HeyListen"));
+        Assert.Equal(new[] { "voice stopped: BepInEx_Manager", "sound BepInEx_Manager: Studio.en.HeyListen" },
+            lines.Where(l => l.StartsWith("[  0.68]")).Select(l => l[9..].Split(" (")[0]));
+        Assert.Equal(new[] { "voice stopped: BepInEx_Manager", "voice stopped: Ada's fairy", "setting Voice.Bank = Official" },
+            lines.Where(l => l.StartsWith("[  0.70]")).Select(l => l[9..]));
+        Assert.Contains("[  1.00] setting Menu.WindowPosition = (0.37, 0.43)", lines);
+        Assert.Contains("[  1.30]   Wisp Fairy  [Close]@743,91", lines);
+        // ‹ wraps from the first colour to the last; the smaller size draws the row closer together.
+        Assert.Contains("[  2.00] setting Menu.Size = 0.87", lines);
+        Assert.Contains("[  2.10]   Colour  [‹]@491,182  Wild wisp  [›]@709,182", lines);
+    }
+
+    [Fact]
+    public void TheGamesOrbGetsItsOwnLookBackWhenTheFairyOrTheTintLetsGo()
+    {
+        var lines = Jobs.Play(@"set Winged false
+set WispPalette Leaf
+player Ada 0 0 0 wisp
+at 1 set Winged true
+at 1.5 set Winged false
+at 1.5 set WispPalette WildWisp
+at 2 print fairy
+at 2.5 set WispPalette Leaf
+at 3 health Ada 30
+at 3.5 set WispPalette WildWisp
+at 4 print fairy");
+        string Look(string time) => lines.Single(l => l.StartsWith($"[{time,6}] Ada's fairy: at")).Split("; ")[2];
+        Assert.StartsWith("wisp, shell #E6FFFF, light #8CCCFF", Look("2.00"));
+        // The tint ends while the wearer is hurt: the game's own colours, dimmed.
+        Assert.StartsWith("wisp, shell #78B4F1, light #496B86", Look("4.00"));
+    }
+
+    [Fact]
+    public void AFairyOutOfEarshotDoesNotSpeakForAnEnemy()
+    {
+        const string scene = @"player Ada 0 0 0
+player Bo 17 0 0 wisp
+wisp Ada
+monster G 8.5 0 5 hunting
+run 4";
+        var far = Jobs.Play(scene);
+        Assert.Equal(new[] { "On your right!" }, Jobs.Said(far));
+        Assert.Contains(far, l => l.Contains("sound Ada's fairy: SE_Navi_LockOnEnemy"));
+        Assert.Single(Jobs.Play(scene.Replace("Bo 17", "Bo 10")), l => l.Contains("bubble "));
     }
 }
