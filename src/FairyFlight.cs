@@ -177,17 +177,16 @@ internal sealed class FairyFlight
         if (flightTarget.Sweep < Mathf.PI * 2f)
         {
             // One full circle around the target, slower for larger ones.
-            float speed = Mathf.Min(2.7f, 3.8f / orbit);
+            float angularSpeed = Mathf.Min(2.7f, 3.8f / orbit);
             // Sweep lives on the threat, so returning to a target resumes its circle.
-            flightTarget.Sweep = Mathf.Min(Mathf.PI * 2f, flightTarget.Sweep + dt * speed);
+            flightTarget.Sweep = Mathf.Min(Mathf.PI * 2f, flightTarget.Sweep + dt * angularSpeed);
             float angle = entryAngle + flightTarget.Sweep;
             Vector3 orbitPoint = new(Mathf.Cos(angle) * orbit, 0.095f * Mathf.Sin(phase * 3.6f), Mathf.Sin(angle) * orbit);
             return impact + orbitPoint;
         }
         // Linger at the front of the target. The tiny S keeps the fairy in motion without sweeping behind.
         float hoverTime = flightTarget.HoverTime += dt;
-        Vector3 currentEntry = new(Mathf.Cos(entryAngle), 0f, Mathf.Sin(entryAngle));
-        Vector3 side = new(-currentEntry.z, 0f, currentEntry.x);
+        Vector3 side = new(-entry.z, 0f, entry.x);
         // After 2.3 s of hovering, 4.6 s cycles begin. The first 1.22 s of each curve aside,
         // alternating sides each cycle.
         float glideTime = Mathf.Max(0f, hoverTime - 2.3f) / 4.6f;
@@ -196,11 +195,10 @@ internal sealed class FairyFlight
         steer *= steer; // start and finish deliberately straight
         float direction = (Mathf.FloorToInt(glideTime) & 1) == 0 ? 1f : -1f;
         Vector3 glide = side * (0.065f * Mathf.Sin(hoverTime * 1.6f) + direction * 0.38f * steer) +
-            currentEntry * (0.065f + 0.04f * Mathf.Sin(hoverTime * 2.1f) + 0.12f * steer * Mathf.Sin(turning * 2f * Mathf.PI)) +
+            entry * (0.065f + 0.04f * Mathf.Sin(hoverTime * 2.1f) + 0.12f * steer * Mathf.Sin(turning * 2f * Mathf.PI)) +
             Vector3.up * (0.075f * Mathf.Sin(hoverTime * 2.8f) + 0.08f * steer);
         // Blend over 0.72 s from the orbit's entry point to the head.
-        Vector3 hover = Vector3.Lerp(impact + currentEntry * orbit, head + glide, Mathf.SmoothStep(0f, 1f, hoverTime / 0.72f));
-        return hover;
+        return Vector3.Lerp(impact + entry * orbit, head + glide, Mathf.SmoothStep(0f, 1f, hoverTime / 0.72f));
     }
 
     private Call? Notice(Player player, Vector3 eyes, float now, bool canWarn, bool canSpeak)
