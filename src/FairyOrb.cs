@@ -55,7 +55,7 @@ internal sealed class FairyOrb : MonoBehaviour
         transform.position = flight.DisplayPosition(Owner, wearer ? camera : null, simulated);
         bool winged = Plugin.Winged.Value;
         FocusKind focus = (winged ? Plugin.React : Plugin.WispReact).Value ? flight.Focus : FocusKind.None;
-        skin.Animate(camera, phase, focus, (int)(winged ? Plugin.Palette : Plugin.WispPalette).Value,
+        skin.Animate(camera, phase, focus, (winged ? Plugin.Palette : Plugin.WispPalette).Value,
             (winged ? Plugin.Wake : Plugin.WispWake).Value, !winged, Owner.GetHealthPercentage(), flight.Pose);
 
         Character enemy = flight.ObservedEnemy;

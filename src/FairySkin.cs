@@ -167,7 +167,7 @@ internal sealed class FairySkin
     /// Runs every frame. The delta is taken before any early return, so a frame without a camera
     /// leaves no stale jump.
     /// </summary>
-    internal void Animate(Camera camera, float phase, FocusKind focus, int palette, WakeStyle wake, bool nativeForm, float health, CampPose pose)
+    internal void Animate(Camera camera, float phase, FocusKind focus, FairyPalette palette, WakeStyle wake, bool nativeForm, float health, CampPose pose)
     {
         float deltaTime = Time.deltaTime;
         Vector3 delta = body.position - previous;
@@ -221,20 +221,20 @@ internal sealed class FairySkin
 
         // Flap amplitude is 0.16 when perched, otherwise 0.5 at zero health rising to 1 at full.
         // Lerp clamps health outside 0..1.
-        float flapSpeed = pose == CampPose.Perched ? 0.16f : Mathf.Lerp(0.5f, 1f, health);
-        float outer = Mathf.Sin(phase * 36f) * flapSpeed;
+        float flapAmplitude = pose == CampPose.Perched ? 0.16f : Mathf.Lerp(0.5f, 1f, health);
+        float outer = Mathf.Sin(phase * 36f) * flapAmplitude;
         // Inner motion lags the outer by 0.8 rad. The left wings mirror the right by negating both
         // angles.
-        float inner = Mathf.Sin(phase * 36f + 0.8f) * flapSpeed;
+        float inner = Mathf.Sin(phase * 36f + 0.8f) * flapAmplitude;
         upperRight.localRotation = Quaternion.Euler(0f, 22f + outer * 32f, 32f + inner * 8f);
         upperLeft.localRotation = Quaternion.Euler(0f, -22f - outer * 32f, -32f - inner * 8f);
         lowerRight.localRotation = Quaternion.Euler(0f, 15f - outer * 22f, -34f + inner * 6f);
         lowerLeft.localRotation = Quaternion.Euler(0f, -15f + outer * 22f, 34f - inner * 6f);
 
         // In native form with WildWisp and no focus, the game's own look returns without easing.
-        bool restoreLiveLight = nativeForm && palette == (int)FairyPalette.WildWisp && focus == FocusKind.None;
+        bool restoreLiveLight = nativeForm && palette == FairyPalette.WildWisp && focus == FocusKind.None;
         // Focus overrides the palette: gold for an enemy, green for an object.
-        Color target = focus == FocusKind.Enemy ? Gold : focus == FocusKind.Object ? Green : Colour((FairyPalette)palette);
+        Color target = focus == FocusKind.Enemy ? Gold : focus == FocusKind.Object ? Green : Colour(palette);
         tint = restoreLiveLight ? native.OriginalGlow : Color.Lerp(tint, target, 1f - Mathf.Exp(-8f * deltaTime));
         float brightness = Mathf.Lerp(0.32f, 1f, health);
         // In fairy form this passes change false and brightness 1, which returns the native

@@ -26,7 +26,7 @@ internal sealed class NativeWisp
         {
             // Keeps only the mesh renderer on the orb itself or one named "demister_ball", plus
             // every particle renderer, inactive ones included.
-            bool shell = r is MeshRenderer && ((Object)r.gameObject == orb || ((Object)r.gameObject).name == "demister_ball");
+            bool shell = r is MeshRenderer && (r.gameObject == orb || r.gameObject.name == "demister_ball");
             if (!shell && r is not ParticleSystemRenderer) continue;
 
             layers.Add(new Layer(r));
