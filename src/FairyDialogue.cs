@@ -55,11 +55,11 @@ internal static class FairyDialogue
         Player player = Player.m_localPlayer;
         // A bystander's fairy only speaks within 16 m of the local player. The wearer's own fairy
         // always does.
-        if (!player || (!wearer && (orb.transform.position - player.GetCenterPoint()).sqrMagnitude > 16f * 16f)) return;
+        if (!player || (!wearer && (orb.transform.position - player.GetCenterPoint()).sqrMagnitude > Range * Range)) return;
         if (Plugin.SpeechBubbles.Value && Chat.instance && Hud.instance)
         {
             // The wearer's bubble stays visible 13 m farther, to 29 m.
-            Chat.instance.SetNpcText(orb, Vector3.up * 0.35f, wearer ? Range + 13f : Range, duration, "", words, false);
+            Chat.instance.SetNpcText(orb, Vector3.up * 0.35f, wearer ? Range + LocalRange : Range, duration, "", words, false);
             var bubble = FindBubble(Chat.instance, orb);
             if (bubble != null)
             {

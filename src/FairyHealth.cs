@@ -191,10 +191,10 @@ namespace Ellavex.WispFairy
 
         private void Contents(float height)
         {
-            Color menu = GUI.color;
+            Color previousColor = GUI.color;
             GUI.color = new Color(0.065f, 0.075f, 0.080f, 0.90f);
             GUI.DrawTexture(new Rect(2f, 2f, width - 4f, height - 4f), Texture2D.whiteTexture);
-            GUI.color = menu;
+            GUI.color = previousColor;
             GUI.Label(new Rect(16f, 6f, width - 116f, 32f), FairyWords.Ui("Title"), titleStyle);
             if (GUI.Button(new Rect(width - 100f, 9f, 85f, 27f), FairyWords.Ui("Close"))) SetOpen(false);
             DragTitle(height);
@@ -216,14 +216,14 @@ namespace Ellavex.WispFairy
             Choice(ref top, controlWidth, "Bank", Plugin.Bank,
                 b => FairyWords.Ui(b == VoiceBank.Studio ? "Studio" : "Official"), GameVoices.Banks);
             Choice(ref top, controlWidth, "Voice", Plugin.VoiceLanguage,
-                fairyGames ? (Func<FairyLanguage, string>)GameVoices.StudioLabel : FairyWords.Label);
+                fairyGames ? GameVoices.StudioLabel : FairyWords.Label);
             if (accents)
                 Choice(ref top, controlWidth, "EnglishAccent", Plugin.EnglishAccent, a => FairyWords.Ui(a.ToString()));
-            var using_ = GameVoices.Selection();
+            var inUse = GameVoices.Selection();
             GUI.Label(new Rect(2f, top, controlWidth - 149f, 31f),
-                FairyWords.Ui("Using") + "  ·  " + (using_.Item1 == VoiceBank.Studio
-                ? GameVoices.StudioLabel(using_.Item2)
-                : FairyWords.Ui("Official") + "  ·  " + FairyWords.Label(using_.Item2)), caption);
+                FairyWords.Ui("Using") + "  ·  " + (inUse.bank == VoiceBank.Studio
+                ? GameVoices.StudioLabel(inUse.lang)
+                : FairyWords.Ui("Official") + "  ·  " + FairyWords.Label(inUse.lang)), caption);
             if (GUI.Button(new Rect(controlWidth - 145f, top, 145f, 30f), FairyWords.Ui("Play"))) Play();
             top += 40f;
             Slider(ref top, controlWidth, "Level", Plugin.VoiceVolume, 0f, 1f, Plugin.VoiceVolume.Value.ToString("P0"));
