@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Ellavex.WispFairy.Tests;
 
-// One test a job, each played from the program's start through the stand-in host.
+// Each test plays a scene from the program's start through the stand-in host.
 public class Jobs
 {
     internal static List<string> Play(string scene)

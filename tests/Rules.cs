@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Ellavex.WispFairy.Tests;
 
-// The rules the jobs rest on, part by part.
+// The rules the fairy's behaviour rests on, part by part.
 public class Rules
 {
     [Fact]
